@@ -8,8 +8,8 @@ using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using NTLDataModel;
-using NTLDataModel.api;
+using TALVONIADataModel;
+using TALVONIADataModel.api;
 using log4net;
 using BO;
 
@@ -126,7 +126,7 @@ namespace MiroRio
         /// <summary>
         /// Runs one full sync: reads settings, checks the API and license, takes the DB lock, pulls
         /// checkins, pushes dive logs, stores the new sync time and runs any server command. Every
-        /// path through finally closes connections and clears the lock.
+        /// path through finally closes connections; the lock is cleared only when this run took it.
         /// </summary>
         public bool ExecSync()
         {
@@ -137,6 +137,7 @@ namespace MiroRio
             }
 
             bool _ret = true;
+            bool _locked = false;
 
             //Logging initialization
             Utils.SetLogParams(MethodBase.GetCurrentMethod().DeclaringType.FullName, "ExecSync");
@@ -177,7 +178,7 @@ namespace MiroRio
                 ResponseObject _response;
 
                 _response = this._client.GET_test().Result;
-                if (_response == null)
+                if (_response == null || _response.Message.Code != 200)
                 {
                     this.LastErrorText = "API error: " + this._client.LastErrorText;
                     Utils.LogAction(this.mDBLog, this.mSessionID, Utils.LogLevels.WARN, "ExecSync", "Started",
@@ -208,9 +209,8 @@ namespace MiroRio
                     return false;
                 }
 
-                // The lock is checked only after the API and license pass. The finally below
-                // clears the lock even when this check fails, so a sync that finds the lock held
-                // also releases it.
+                // The lock is checked only after the API and license pass; a sync that finds it
+                // held leaves it to its holder.
                 if (!this.CanSync(true))
                 {
                     this.LastErrorText = "sync already executing";
@@ -221,6 +221,7 @@ namespace MiroRio
                 }
 
                 //lock ok, continue
+                _locked = true;
                 DateTime _lastSyncUTC = TimeZoneInfo.ConvertTimeToUtc(this.mAPILastSyncDt);
                 // Both ends of the window are fixed before any work, so items that arrive while
                 // this sync runs fall into the next window.
@@ -281,7 +282,7 @@ namespace MiroRio
             {
                 if (this.mDBLog.State != ConnectionState.Closed) this.mDBLog.Close();
                 if (this.mDB.State != ConnectionState.Closed) this.mDB.Close();
-                this.ReleaseSync();
+                if (_locked) this.ReleaseSync();
             }
         }
 
@@ -574,7 +575,7 @@ namespace MiroRio
             try
             {
                 IniFile df = new IniFile(this.mNTLAppIniFile);
-                ntl.applicense _lic = Utils.ReadAppLicense(Path.Combine(Path.GetDirectoryName(
+                TALVONIADataModel.talvonia.applicense _lic = Utils.ReadAppLicense(Path.Combine(Path.GetDirectoryName(
                     this.mNTLAppIniFile), "NTLAPP.lic"));
                 if (_lic == null)
                 {
@@ -888,7 +889,7 @@ namespace MiroRio
                     // The name fallback runs only if nationality or birth date is known, so a bare
                     // surname alone never merges two different guests. An empty first name matches
                     // only rows with a null or empty nome.
-                    if ((!String.IsNullOrEmpty(CheckinData.countryCode)) ||
+                    if ((!String.IsNullOrEmpty(CheckinData.nationalityCode)) ||
                         (CheckinData.dateOfBirth != null))
                     {
                         _strSQL = "SELECT ID, rifcheckin FROM CLIENTI WHERE (tiposogg = 0 And cognome=@cognome";
@@ -900,7 +901,7 @@ namespace MiroRio
                         {
                             _strSQL += " And (nome Is Null Or nome='')";
                         }
-                        if (!String.IsNullOrEmpty(CheckinData.countryCode))
+                        if (!String.IsNullOrEmpty(CheckinData.nationalityCode))
                         {
                             _strSQL += " And nazione=@nazione";
                         }
@@ -915,7 +916,7 @@ namespace MiroRio
                         // OleDb binds parameters by position, not name, so they are added in the
                         // same order as the placeholders appear in the SQL text.
                         if (_strSQL.Contains("@nome")) _cmd.Parameters.AddWithValue("@nome", CheckinData.firstName);
-                        if (_strSQL.Contains("@nazione")) _cmd.Parameters.AddWithValue("@nazione", CheckinData.countryCode);
+                        if (_strSQL.Contains("@nazione")) _cmd.Parameters.AddWithValue("@nazione", CheckinData.nationalityCode);
                         if (_strSQL.Contains("@dtnasc")) _cmd.Parameters.AddWithValue("@dtnasc", 
                             Utils.DateTimeStripMilliseconds(CheckinData.dateOfBirth.Value));
 

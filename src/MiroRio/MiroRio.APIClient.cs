@@ -19,10 +19,9 @@ namespace MiroRio
     class APIClient : BaseClass
     {
         /// <summary>
-        /// Shared by all instances, so each constructor call changes the base address and default
-        /// headers for every APIClient in the process.
+        /// Each instance has its own client, with the base address and headers of its constructor.
         /// </summary>
-        static HttpClient client = new HttpClient();
+        HttpClient client = new HttpClient();
 
         public APIClient(string Endpoint, string Token, string ComputerName = "", string BranchID = "", string CallerUserAgent = "")
         {
@@ -33,8 +32,6 @@ namespace MiroRio
             client.BaseAddress = new Uri(Endpoint);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            // Added with Add rather than replaced, so building a second instance on the shared
-            // client appends the same headers again.
             client.DefaultRequestHeaders.Add("TalvoniaAuth", "Bearer " + Token);
             if (ComputerName != "")
                 client.DefaultRequestHeaders.Add("TalvoniaComputer", ComputerName);

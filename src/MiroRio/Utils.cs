@@ -1,5 +1,4 @@
 using Chilkat;
-using DevExpress.Office.Utils;
 using log4net;
 using TALVONIADataModel;
 using TALVONIADataModel.talvonia;
@@ -279,7 +278,7 @@ namespace MiroRio {
             try {
                 string licenseRaw = Utils.AESDecrypt(System.IO.File.ReadAllText(LicenseFile, Encoding.UTF8), Globals.TALVONIAEncryptionKey);
                 if (licenseRaw.StartsWith("TALVONIA:")) {
-                    licenseRaw = licenseRaw.Substring(4);
+                    licenseRaw = licenseRaw.Substring("TALVONIA:".Length);
                 }
                 license = JsonConvert.DeserializeObject<applicense>(licenseRaw);
             }

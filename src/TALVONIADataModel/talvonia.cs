@@ -1,0 +1,8 @@
+namespace TALVONIADataModel.talvonia
+{
+    public class applicense
+    {
+        public string clientCod { get; set; }
+        public string licNumber { get; set; }
+    }
+}
