@@ -72,7 +72,7 @@ namespace MiroRio.Tests
         {
             string line = "logger test " + Guid.NewGuid();
             Logger.log.Info(line);
-            Assert.Contains(line, File.ReadAllText(Path.Combine("logs", "MiroRio")));
+            Assert.Contains(line, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "MiroRio")));
         }
     }
 }

@@ -50,7 +50,6 @@ namespace MiroRio.Tests
         /// </summary>
         internal static void AddDives(TestDb db)
         {
-            db.Exec(db.DB1, "INSERT INTO TB_Settings(DCID, WSAPI_Divebase) VALUES(3, 'BASE1')");
             string person = "INSERT INTO CLIENTI(ID, tiposogg, cognome, nome, nickname, WebPassword, SrcID, ischeckedin, rifcheckin) VALUES(?, 0, ?, ?, ?, ?, ?, 1, ?)";
             db.Exec(db.DB1, person, 1, "Van Dyke", "Lisa", null, null, "W-1", 501);
             db.Exec(db.DB1, person, 2, "Moretti", "Gino", null, "SECRET2", "W-2", 502);
@@ -73,6 +72,7 @@ namespace MiroRio.Tests
         {
             using (TestDb db = new TestDb())
             {
+                db.Exec(db.DB1, "INSERT INTO TB_Settings(DCID, WSAPI_Divebase) VALUES(3, 'BASE1')");
                 AddDives(db);
                 BO.Guest guest = new BO.Guest(db.Ini, "");
                 DateTime from = new DateTime(2026, 6, 1), to = new DateTime(2026, 6, 30);

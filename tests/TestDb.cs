@@ -20,7 +20,7 @@ namespace MiroRio.Tests
         public TestDb(bool withDB1Key = true)
         {
             Directory.CreateDirectory(Dir);
-            string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql"));
+            string schema = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(TestDb).Assembly.Location), "schema.sql"));
             foreach (string f in new[] { DB1, DB2, Path.Combine(Dir, "DB3.mdb"), Log, AppDb })
                 Exec(f, schema);
             File.WriteAllText(Ini, "[ApplMain]\n" + (withDB1Key ? "DB1=" + DB1 + "\n" : "") + "DB2=" + DB2 + "\nDB3=" + Path.Combine(Dir, "DB3.mdb") + "\n");
