@@ -201,7 +201,7 @@ namespace DevExpress.Spreadsheet
             double sx = boxWidth / p.OriginalWidth;
             double sy = boxHeight / p.OriginalHeight;
             if (lockAspectRatio) sx = sy = Math.Min(sx, sy);
-            p.WithSize((int)(p.OriginalWidth * sx), (int)(p.OriginalHeight * sy));
+            p.WithSize((int)Math.Round(p.OriginalWidth * sx), (int)Math.Round(p.OriginalHeight * sy));
 
             double left = 0, top = 0;
             for (int c = 1; c < a.FirstAddress.ColumnNumber; c++) left += ColumnPixels(c);
@@ -215,11 +215,18 @@ namespace DevExpress.Spreadsheet
             };
         }
 
+        /// <summary>
+        /// Places the picture at the given position, anchored to the cell under its top left corner.
+        /// </summary>
         public Picture AddPicture(string fileName, float left, float top, float width, float height)
         {
+            double x = left / CmPerPixel, y = top / CmPerPixel;
+            int column = 1, row = 1;
+            for (; x >= ColumnPixels(column); column++) x -= ColumnPixels(column);
+            for (; y >= RowPixels(row); row++) y -= RowPixels(row);
             mSheet.AddPicture(fileName)
-                .MoveTo((int)(left / CmPerPixel), (int)(top / CmPerPixel))
-                .WithSize((int)(width / CmPerPixel), (int)(height / CmPerPixel));
+                .MoveTo(mSheet.Cell(row, column), (int)x, (int)y)
+                .WithSize((int)Math.Round(width / CmPerPixel), (int)Math.Round(height / CmPerPixel));
             return new Picture { Left = left, Top = top, Width = width, Height = height };
         }
 
