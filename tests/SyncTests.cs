@@ -9,8 +9,29 @@ using Xunit;
 
 namespace MiroRio.Tests
 {
-    public class SyncTests
+    /// <summary>
+    /// Each test has its own files and its own web-service stand-in on a port of its own, with its
+    /// data folder in the test's folder.
+    /// </summary>
+    public class SyncTests : IDisposable
     {
+        private readonly TestDb db = new TestDb();
+        private readonly string mEndpoint = "http://127.0.0.1:" + FreePort() + "/";
+        private readonly ApiServer.Server mServer;
+
+        public SyncTests()
+        {
+            Directory.CreateDirectory(Path.Combine(db.Dir, "api", "checkins"));
+            mServer = new ApiServer.Server(mEndpoint, Path.Combine(db.Dir, "api"));
+            mServer.Start();
+        }
+
+        public void Dispose()
+        {
+            mServer.Stop();
+            db.Dispose();
+        }
+
         private static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -20,18 +41,9 @@ namespace MiroRio.Tests
             return port;
         }
 
-        /// <summary>
-        /// Starts the web-service stand-in on a port of its own, with its data folder in the test's
-        /// folder, and points TB_Settings at it.
-        /// </summary>
-        private static ApiServer.Server StartServer(TestDb db, string otherPrefs = null)
+        private void Settings(string endpoint, string otherPrefs = null)
         {
-            string endpoint = "http://127.0.0.1:" + FreePort() + "/";
-            Directory.CreateDirectory(Path.Combine(db.Dir, "api", "checkins"));
-            ApiServer.Server server = new ApiServer.Server(endpoint, Path.Combine(db.Dir, "api"));
-            server.Start();
             db.Exec(db.DB1, "INSERT INTO TB_Settings(DCID, WSAPI_Endpoint, WSAPI_Username, WSAPI_Divebase, OtherPrefs) VALUES(1, ?, 'demo', 'BASE1', ?)", endpoint, otherPrefs);
-            return server;
         }
 
         private static object Call(DBSync sync, string method, params object[] args)
@@ -44,7 +56,7 @@ namespace MiroRio.Tests
         /// ExecSync is refused by the licence stand-in; the client it made then stays for the jobs
         /// behind the licence.
         /// </summary>
-        private static DBSync RefusedSync(TestDb db)
+        private DBSync RefusedSync()
         {
             DBSync sync = new DBSync(db.Ini, Globals.DBXFILES_SUBPATH, Logger.log, "PC1");
             Assert.False(sync.ExecSync());
@@ -55,63 +67,40 @@ namespace MiroRio.Tests
         [Fact]
         public void ExecSyncIsRefusedByTheLicenceEveryTime()
         {
-            using (TestDb db = new TestDb())
-            {
-                ApiServer.Server server = StartServer(db);
-                try
-                {
-                    RefusedSync(db);
-                    RefusedSync(db);
-                    Assert.Equal(2L, db.Scalar(db.Log, "SELECT COUNT(*) FROM Log WHERE Level = 'WARN' AND Message = 'API not enabled for client demo'"));
-                }
-                finally
-                {
-                    server.Stop();
-                }
-            }
+            Settings(mEndpoint);
+            RefusedSync();
+            RefusedSync();
+            Assert.Equal(2L, db.Scalar(db.Log, "SELECT COUNT(*) FROM Log WHERE Level = 'WARN' AND Message = 'API not enabled for client demo'"));
         }
 
         [Fact]
         public void ExecSyncWithTheServiceDownGivesAPIError()
         {
-            using (TestDb db = new TestDb())
-            {
-                db.Exec(db.DB1, "INSERT INTO TB_Settings(DCID, WSAPI_Endpoint) VALUES(1, ?)", "http://127.0.0.1:" + FreePort() + "/");
-                DBSync sync = new DBSync(db.Ini, Globals.DBXFILES_SUBPATH, Logger.log);
-                Assert.False(sync.ExecSync());
-                Assert.StartsWith("API error: ", sync.LastErrorText);
-                Assert.Equal(sync.LastErrorText, db.Scalar(db.Log, "SELECT Message FROM Log WHERE Level = 'WARN'"));
-            }
+            Settings("http://127.0.0.1:" + FreePort() + "/");
+            DBSync sync = new DBSync(db.Ini, Globals.DBXFILES_SUBPATH, Logger.log);
+            Assert.False(sync.ExecSync());
+            Assert.StartsWith("API error: ", sync.LastErrorText);
+            Assert.Equal(sync.LastErrorText, db.Scalar(db.Log, "SELECT Message FROM Log WHERE Level = 'WARN'"));
         }
 
         [Fact]
         public void SyncLockIsHeldUntilItsHolderReleasesIt()
         {
-            using (TestDb db = new TestDb())
-            {
-                ApiServer.Server server = StartServer(db);
-                try
-                {
-                    DBSync holder = new DBSync(db.Ini, Globals.DBXFILES_SUBPATH, Logger.log);
-                    Assert.True((bool)Call(holder, "CanSync", true));
-                    Assert.Equal(1L, db.Scalar(db.DB2, "SELECT RunningCount FROM Prefs"));
-                    Assert.False((bool)Call(holder, "CanSync", true));
+            Settings(mEndpoint);
+            DBSync holder = new DBSync(db.Ini, Globals.DBXFILES_SUBPATH, Logger.log);
+            Assert.True((bool)Call(holder, "CanSync", true));
+            Assert.Equal(1L, db.Scalar(db.DB2, "SELECT RunningCount FROM Prefs"));
+            Assert.False((bool)Call(holder, "CanSync", true));
 
-                    RefusedSync(db);
-                    Assert.Equal(1L, db.Scalar(db.DB2, "SELECT RunningCount FROM Prefs"));
+            RefusedSync();
+            Assert.Equal(1L, db.Scalar(db.DB2, "SELECT RunningCount FROM Prefs"));
 
-                    Assert.True(holder.ReleaseSync());
-                    Assert.Equal(0L, db.Scalar(db.DB2, "SELECT RunningCount FROM Prefs"));
-                    Assert.True((bool)Call(holder, "CanSync", true));
-                }
-                finally
-                {
-                    server.Stop();
-                }
-            }
+            Assert.True(holder.ReleaseSync());
+            Assert.Equal(0L, db.Scalar(db.DB2, "SELECT RunningCount FROM Prefs"));
+            Assert.True((bool)Call(holder, "CanSync", true));
         }
 
-        private static void AddCheckin(TestDb db, string name, object checkin)
+        private void AddCheckin(string name, object checkin)
         {
             File.WriteAllText(Path.Combine(db.Dir, "api", "checkins", name + ".json"), JObject.FromObject(checkin).ToString());
         }
@@ -119,108 +108,78 @@ namespace MiroRio.Tests
         [Fact]
         public void GetCheckinsSavesGuestsCheckinsAndDocuments()
         {
-            using (TestDb db = new TestDb())
+            Settings(mEndpoint, "<prefs><WSAPI_OpenCheckin>1</WSAPI_OpenCheckin></prefs>");
+            Directory.CreateDirectory(Path.Combine(db.Dir, Globals.DBXFILES_SUBPATH));
+            File.WriteAllBytes(Path.Combine(db.Dir, "api", "photo.bin"), new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(Path.Combine(db.Dir, "api", "cert.bin"), new byte[] { 4, 5 });
+            db.Exec(db.DB1, "INSERT INTO CLIENTI(ID, tiposogg, cognome, nome, nazione) VALUES(77, 0, 'Rossi', 'Anna', 'IT')");
+            DateTime ts = new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc);
+
+            AddCheckin("1", new
             {
-                ApiServer.Server server = StartServer(db, "<prefs><WSAPI_OpenCheckin>1</WSAPI_OpenCheckin></prefs>");
-                try
+                TS = ts, diveBase = "BASE1", sourceID = "WEB-1", lastName = "Van Dyke", firstName = "Lisa", sex = "F",
+                nationalityCode = "NL", dateOfBirth = new DateTime(1990, 4, 5), language = "NL",
+                dcAssociation = "PADI", dcLevel = "Advanced", dcLevelCode = "AOWD",
+                arrivalDt = new DateTime(2026, 6, 10), departDt = new DateTime(2026, 6, 17),
+                hotel = "Coral Inn", roomNum = "12", tourOp = "SunTours",
+                finsNeeded = true, finsSize = "42", bcdNeeded = true, bcdSize = "M",
+                numDocs = 3,
+                docs = new object[]
                 {
-                    Directory.CreateDirectory(Path.Combine(db.Dir, Globals.DBXFILES_SUBPATH));
-                    File.WriteAllBytes(Path.Combine(db.Dir, "api", "photo.bin"), new byte[] { 1, 2, 3 });
-                    File.WriteAllBytes(Path.Combine(db.Dir, "api", "cert.bin"), new byte[] { 4, 5 });
-                    db.Exec(db.DB1, "INSERT INTO CLIENTI(ID, tiposogg, cognome, nome, nazione) VALUES(77, 0, 'Rossi', 'Anna', 'IT')");
-                    DateTime ts = new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc);
-
-                    AddCheckin(db, "1", new
-                    {
-                        TS = ts, diveBase = "BASE1", sourceID = "WEB-1", lastName = "Van Dyke", firstName = "Lisa", sex = "F",
-                        nationalityCode = "NL", dateOfBirth = new DateTime(1990, 4, 5), language = "NL",
-                        dcAssociation = "PADI", dcLevel = "Advanced", dcLevelCode = "AOWD",
-                        arrivalDt = new DateTime(2026, 6, 10), departDt = new DateTime(2026, 6, 17),
-                        hotel = "Coral Inn", roomNum = "12", tourOp = "SunTours",
-                        finsNeeded = true, finsSize = "42", bcdNeeded = true, bcdSize = "M",
-                        numDocs = 3,
-                        docs = new object[]
-                        {
-                            new { docName = "photo-1.jpg", docType = 1, file = "photo.bin" },
-                            new { docName = "cert-1.pdf", docType = 9, file = "cert.bin" },
-                            new { docName = "../evil.txt", docType = 9, file = "cert.bin" }
-                        }
-                    });
-                    // A returning guest, found by name and the nationality stored with her.
-                    AddCheckin(db, "2", new { TS = ts, diveBase = "BASE1", sourceID = "WEB-2", lastName = "Rossi", firstName = "Anna",
-                        countryCode = "DE", nationalityCode = "IT", arrivalDt = new DateTime(2026, 6, 11) });
-                    AddCheckin(db, "3", new { TS = ts, diveBase = "BASE1", sourceID = "WEB-3", arrivalDt = new DateTime(2026, 6, 11) });
-
-                    DBSync sync = RefusedSync(db);
-                    Assert.Equal(3, Call(sync, "GetCheckins", ts.AddDays(-1), ts.AddDays(1)));
-                    Assert.Equal("1 new checkins, 1 updated checkins, 1 rejected checkins", sync.LastErrorText);
-
-                    Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI WHERE cognome = 'Rossi'"));
-                    long rowid = (long)db.Scalar(db.DB1, "SELECT rowid FROM CLIENTI WHERE SrcID = 'WEB-1'");
-                    long id = Utils.MakeID((int)rowid, 1);
-                    Assert.Equal(id, db.Scalar(db.DB1, "SELECT ID FROM CLIENTI WHERE SrcID = 'WEB-1'"));
-                    Assert.Equal("WEB|NL|4|1|photo-1.jpg", db.Scalar(db.DB1, "SELECT SrcType || '|' || nazione || '|' || livbrev || '|' || ischeckedin || '|' || CrtImgFilename FROM CLIENTI WHERE ID = ?", id));
-
-                    long hotel = (long)db.Scalar(db.DB1, "SELECT ID FROM CLIENTI WHERE tiposogg = 3 AND nickname = 'Coral Inn'");
-                    long tourop = (long)db.Scalar(db.DB1, "SELECT ID FROM CLIENTI WHERE tiposogg = 2 AND nickname = 'SunTours'");
-                    Assert.Equal("1|12|FINS 42" + Environment.NewLine + "BCD M|" + hotel + "|" + tourop,
-                        db.Scalar(db.DB1, "SELECT NScaricoResp || '|' || room || '|' || WEBEqpData || '|' || rifhotel || '|' || riftourop FROM CLIENTICK WHERE rifcli = ?", id));
-                    Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI C INNER JOIN CLIENTICK K ON C.rifcheckin = K.ID AND C.riflastckin = K.ID WHERE C.ID = ?", id));
-                    Assert.Equal(2L, db.Scalar(db.DB1, "SELECT NScaricoResp FROM CLIENTICK WHERE rifcli = 77"));
-                    Assert.Equal(3L, db.Scalar(db.DB1, "SELECT nextnckin FROM TB_NProg WHERE yy = 2026"));
-                    Assert.Equal("NL|PADI|4", db.Scalar(db.DB1, "SELECT L.descr || '|' || D.descr || '|' || B.livello FROM TB_Languages L, TB_Didattiche D, TB_Brevetti B WHERE B.descr = 'Advanced'"));
-
-                    Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(db.Dir, Globals.DBXFILES_SUBPATH, "photo-1.jpg")));
-                    Assert.Equal(9L, db.Scalar(db.DB1, "SELECT doctype FROM CLIENTIDOC WHERE filename = 'cert-1.pdf' AND rifcli = ?", id));
-                    Assert.False(File.Exists(Path.Combine(db.Dir, "evil.txt")));
-                    Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTIDOC"));
+                    new { docName = "photo-1.jpg", docType = 1, file = "photo.bin" },
+                    new { docName = "cert-1.pdf", docType = 9, file = "cert.bin" },
+                    new { docName = "../evil.txt", docType = 9, file = "cert.bin" }
                 }
-                finally
-                {
-                    server.Stop();
-                }
-            }
+            });
+            // A returning guest, found by name and the nationality stored with her.
+            AddCheckin("2", new { TS = ts, diveBase = "BASE1", sourceID = "WEB-2", lastName = "Rossi", firstName = "Anna",
+                countryCode = "DE", nationalityCode = "IT", arrivalDt = new DateTime(2026, 6, 11) });
+            AddCheckin("3", new { TS = ts, diveBase = "BASE1", sourceID = "WEB-3", arrivalDt = new DateTime(2026, 6, 11) });
+
+            DBSync sync = RefusedSync();
+            Assert.Equal(3, Call(sync, "GetCheckins", ts.AddDays(-1), ts.AddDays(1)));
+            Assert.Equal("1 new checkins, 1 updated checkins, 1 rejected checkins", sync.LastErrorText);
+
+            Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI WHERE cognome = 'Rossi'"));
+            long rowid = (long)db.Scalar(db.DB1, "SELECT rowid FROM CLIENTI WHERE SrcID = 'WEB-1'");
+            long id = Utils.MakeID((int)rowid, 1);
+            Assert.Equal(id, db.Scalar(db.DB1, "SELECT ID FROM CLIENTI WHERE SrcID = 'WEB-1'"));
+            Assert.Equal("WEB|NL|4|1|photo-1.jpg", db.Scalar(db.DB1, "SELECT SrcType || '|' || nazione || '|' || livbrev || '|' || ischeckedin || '|' || CrtImgFilename FROM CLIENTI WHERE ID = ?", id));
+
+            long hotel = (long)db.Scalar(db.DB1, "SELECT ID FROM CLIENTI WHERE tiposogg = 3 AND nickname = 'Coral Inn'");
+            long tourop = (long)db.Scalar(db.DB1, "SELECT ID FROM CLIENTI WHERE tiposogg = 2 AND nickname = 'SunTours'");
+            Assert.Equal("1|12|FINS 42" + Environment.NewLine + "BCD M|" + hotel + "|" + tourop,
+                db.Scalar(db.DB1, "SELECT NScaricoResp || '|' || room || '|' || WEBEqpData || '|' || rifhotel || '|' || riftourop FROM CLIENTICK WHERE rifcli = ?", id));
+            Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI C INNER JOIN CLIENTICK K ON C.rifcheckin = K.ID AND C.riflastckin = K.ID WHERE C.ID = ?", id));
+            Assert.Equal(2L, db.Scalar(db.DB1, "SELECT NScaricoResp FROM CLIENTICK WHERE rifcli = 77"));
+            Assert.Equal(3L, db.Scalar(db.DB1, "SELECT nextnckin FROM TB_NProg WHERE yy = 2026"));
+            Assert.Equal("NL|PADI|4", db.Scalar(db.DB1, "SELECT L.descr || '|' || D.descr || '|' || B.livello FROM TB_Languages L, TB_Didattiche D, TB_Brevetti B WHERE B.descr = 'Advanced'"));
+
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(db.Dir, Globals.DBXFILES_SUBPATH, "photo-1.jpg")));
+            Assert.Equal(9L, db.Scalar(db.DB1, "SELECT doctype FROM CLIENTIDOC WHERE filename = 'cert-1.pdf' AND rifcli = ?", id));
+            Assert.False(File.Exists(Path.Combine(db.Dir, "evil.txt")));
+            Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTIDOC"));
         }
 
         [Fact]
         public void PostDivelogsSendsTheWindowsDives()
         {
-            using (TestDb db = new TestDb())
-            {
-                ApiServer.Server server = StartServer(db);
-                try
-                {
-                    DatabaseTests.AddDives(db);
-                    DBSync sync = RefusedSync(db);
-                    Assert.Equal(2, Call(sync, "PostDivelogs", new DateTime(2026, 6, 1), new DateTime(2026, 6, 30)));
-                    JArray posted = JArray.Parse(File.ReadAllText(Path.Combine(db.Dir, "api", "divelogs.json")));
-                    Assert.Equal("Van Dyke Lisa", (string)posted[0]["guestName"]);
-                    Assert.Equal("BASE1", (string)posted[1]["diveBase"]);
-                }
-                finally
-                {
-                    server.Stop();
-                }
-            }
+            Settings(mEndpoint);
+            DatabaseTests.AddDives(db);
+            DBSync sync = RefusedSync();
+            Assert.Equal(2, Call(sync, "PostDivelogs", new DateTime(2026, 6, 1), new DateTime(2026, 6, 30)));
+            JArray posted = JArray.Parse(File.ReadAllText(Path.Combine(db.Dir, "api", "divelogs.json")));
+            Assert.Equal("Van Dyke Lisa", (string)posted[0]["guestName"]);
+            Assert.Equal("BASE1", (string)posted[1]["diveBase"]);
         }
 
         [Fact]
         public void BackupDBStopsWithoutLicenceFile()
         {
-            using (TestDb db = new TestDb())
-            {
-                ApiServer.Server server = StartServer(db);
-                try
-                {
-                    DBSync sync = RefusedSync(db);
-                    Assert.Equal(false, Call(sync, "BackupDB", db.Dir, true, true, true, false));
-                    Assert.Equal("license file not found", sync.LastErrorText);
-                }
-                finally
-                {
-                    server.Stop();
-                }
-            }
+            Settings(mEndpoint);
+            DBSync sync = RefusedSync();
+            Assert.Equal(false, Call(sync, "BackupDB", db.Dir, true, true, true, false));
+            Assert.Equal("license file not found", sync.LastErrorText);
         }
     }
 }
