@@ -11,15 +11,17 @@ namespace System.Data.OleDb
 {
     public class OleDbParameter
     {
-        public string ParameterName { get; set; }
         public object Value { get; set; }
     }
 
+    /// <summary>
+    /// Parameters bind by position, so their names are not kept.
+    /// </summary>
     public class OleDbParameterCollection : List<OleDbParameter>
     {
         public OleDbParameter AddWithValue(string parameterName, object value)
         {
-            OleDbParameter p = new OleDbParameter { ParameterName = parameterName, Value = value };
+            OleDbParameter p = new OleDbParameter { Value = value };
             Add(p);
             return p;
         }
