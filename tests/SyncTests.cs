@@ -73,14 +73,26 @@ namespace MiroRio.Tests
             Assert.Equal(2L, db.Scalar(db.Log, "SELECT COUNT(*) FROM Log WHERE Level = 'WARN' AND Message = 'API not enabled for client demo'"));
         }
 
+        /// <summary>
+        /// One DBSync kept across runs, as the host keeps it, picks up each endpoint set in
+        /// Preferences; a run that fails inside reports it.
+        /// </summary>
         [Fact]
-        public void ExecSyncWithTheServiceDownGivesAPIError()
+        public void ExecSyncUsesTheEndpointOfEachRun()
         {
-            Settings("http://127.0.0.1:" + FreePort() + "/");
+            Settings("srv/api");
             DBSync sync = new DBSync(db.Ini, Globals.DBXFILES_SUBPATH, Logger.log);
+            Assert.False(sync.ExecSync());
+            Assert.StartsWith("Internal error: ", sync.LastErrorText);
+
+            db.Exec(db.DB1, "UPDATE TB_Settings SET WSAPI_Endpoint = ?", "http://127.0.0.1:" + FreePort() + "/");
             Assert.False(sync.ExecSync());
             Assert.StartsWith("API error: ", sync.LastErrorText);
             Assert.Equal(sync.LastErrorText, db.Scalar(db.Log, "SELECT Message FROM Log WHERE Level = 'WARN'"));
+
+            db.Exec(db.DB1, "UPDATE TB_Settings SET WSAPI_Endpoint = ?", mEndpoint);
+            Assert.False(sync.ExecSync());
+            Assert.Equal("API not enabled for client demo", sync.LastErrorText);
         }
 
         [Fact]

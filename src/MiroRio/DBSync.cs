@@ -168,12 +168,7 @@ namespace MiroRio
 
                 string _authStr = Utils.AESEncrypt(this.mAPIUsername + ":" + this.mAPIPassword, "YOUR_AES_PASSPHRASE", "hex", 128);
 
-                // The client is made once and reused, so endpoint or credential changes after the
-                // first run do not reach it.
-                if (this._client == null)
-                {
-                    this._client = new APIClient(this.mAPIEendpoint, _authStr, this.mComputerName, this.mAPIDiveBase, this.mUserAgent);
-                }
+                this._client = new APIClient(this.mAPIEendpoint, _authStr, this.mComputerName, this.mAPIDiveBase, this.mUserAgent);
 
                 ResponseObject _response;
 
@@ -272,11 +267,11 @@ namespace MiroRio
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any error still reports success; the caller sees failures only through
-                // LastErrorText and the logs.
-                return true;    //always return true whatever
+                this.LastErrorText = "Internal error: " + ex.Message;
+                if (this.mLogger != null) this.mLogger.Info(this.LastErrorText);
+                return false;
             }
             finally
             {
