@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -24,8 +25,11 @@ namespace MiroRio.Tests
                 db.Exec(db.DB1, "INSERT INTO CLIENTICK(ID, rifcli, dtout) VALUES(110, 10, ?), (111, 11, ?)", DateTime.Today.AddDays(-5), DateTime.Today);
                 db.Exec(db.DB1, "INSERT INTO TB_CC(descr) VALUES(''), (NULL), ('card')");
 
+                // Under a culture with another calendar the cut-off is still yesterday.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
                 DBOps ops = new DBOps(db.Ini, Logger.log);
-                Assert.Equal(2, ops.CleanupDB());
+                try { Assert.Equal(2, ops.CleanupDB()); } finally { CultureInfo.CurrentCulture = culture; }
 
                 Assert.Equal(0L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI WHERE ID IN (10, 12)"));
                 Assert.Equal(4L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI"));
@@ -86,13 +90,17 @@ namespace MiroRio.Tests
                 Assert.Equal((new DateTime(2026, 6, 1), new DateTime(2026, 6, 8)), (lisa.dtCkin, lisa.dtCkout));
                 Assert.Equal("", dives[1].course);
 
-                // A web password forged from the name, the centre and the guest ID, and stored.
-                Assert.Equal("LVANDYKE31", lisa.webPassword);
-                Assert.Equal("LVANDYKE31", db.Scalar(db.DB1, "SELECT WebPassword FROM CLIENTI WHERE ID = 1"));
+                // A web password forged from the name and random characters, and stored.
+                Assert.Matches("^LVANDYKE[A-Z0-9]{7}$", lisa.webPassword);
+                Assert.Equal(lisa.webPassword, db.Scalar(db.DB1, "SELECT WebPassword FROM CLIENTI WHERE ID = 1"));
                 Assert.Equal("SECRET2", dives[1].webPassword);
 
                 Assert.Equal(new[] { "Moretti Gino" }, guest.GetDivelogs(from, to, 2).Select(d => d.guestName));
-                Assert.Equal(new[] { "Van Dyke Lisa" }, guest.GetDivelogs(from, to, 0, "LVANDYKE31").Select(d => d.guestName));
+                Assert.Equal(new[] { "Van Dyke Lisa" }, guest.GetDivelogs(from, to, 0, lisa.webPassword).Select(d => d.guestName));
+
+                // Forged again, it differs: the name, the centre and the ID don't give it.
+                db.Exec(db.DB1, "UPDATE CLIENTI SET WebPassword = NULL WHERE ID = 1");
+                Assert.NotEqual(lisa.webPassword, guest.GetDivelogs(from, to, 1)[0].webPassword);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -149,7 +150,10 @@ namespace MiroRio.Tests
             AddCheckin("3", new { TS = ts, diveBase = "BASE1", sourceID = "WEB-3", arrivalDt = new DateTime(2026, 6, 11) });
 
             DBSync sync = RefusedSync();
-            Assert.Equal(3, Call(sync, "GetCheckins", ts.AddDays(-1), ts.AddDays(1)));
+            // The window reaches the service as it is under a culture with another calendar.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try { Assert.Equal(3, Call(sync, "GetCheckins", ts.AddDays(-1), ts.AddDays(1))); } finally { CultureInfo.CurrentCulture = culture; }
             Assert.Equal("1 new checkins, 1 updated checkins, 1 rejected checkins", sync.LastErrorText);
 
             Assert.Equal(1L, db.Scalar(db.DB1, "SELECT COUNT(*) FROM CLIENTI WHERE cognome = 'Rossi'"));

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 namespace BO
 {
@@ -181,7 +182,10 @@ namespace BO
             {
                 retval = retval.Substring(0, 9);
             }
-            retval += dcid.ToString() + IDcli.ToString(@"");
+            // The rest, up to 15 characters, is random: the name, the centre and the ID don't give it.
+            byte[] rnd = new byte[15 - retval.Length];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(rnd);
+            foreach (byte b in rnd) retval += "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[b % 32];
             if (retval.Length > 15)
             {
                 retval = retval.Substring(0, 15);

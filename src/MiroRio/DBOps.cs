@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.OleDb;
+using System.Globalization;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using log4net;
@@ -86,7 +87,7 @@ namespace MiroRio
 
                 // Get old locked guests
                 query = "SELECT C.ID FROM CLIENTI AS C INNER JOIN CLIENTICK AS CK ON C.rifcheckin = CK.ID WHERE C.DCID <> {0} And C.dtedit=#01/01/1111# And CK.dtout < #{1}#";
-                using (OleDbDataAdapter da = new OleDbDataAdapter(string.Format(query, mDCID, DateTime.Today.AddDays(-1).ToString("MM/dd/yyyy")), this._ConnDB1))
+                using (OleDbDataAdapter da = new OleDbDataAdapter(string.Format(query, mDCID, DateTime.Today.AddDays(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)), this._ConnDB1))
                 {
                     da.Fill(dt);
                 }

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -60,8 +61,8 @@ namespace MiroRio
             var Url = "checkin?";
             // Dates are sent as yyyyMMddHHmmss, e.g. 2:05:09 PM on 3 March 2024 becomes
             // 20240303140509.
-            Url += "startDt=" + StartDt.ToString("yyyyMMddHHmmss");
-            Url += "&endDt=" + EndDt.ToString("yyyyMMddHHmmss");
+            Url += "startDt=" + StartDt.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            Url += "&endDt=" + EndDt.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             if (DiveBase != "")
                 Url += "&diveBase=" + DiveBase;
             Url += "&utc=1";
@@ -123,13 +124,13 @@ namespace MiroRio
             catch (HttpRequestException e)
             {
                 // HTTP related exception	
-                LastErrorText = e.InnerException.Message;
+                LastErrorText = (e.InnerException ?? e).Message;
                 ro = new ResponseObject()
                 {
                     Message = new ResponseMessage()
                     {
                         Code = 500,
-                        Description = e.InnerException.Message
+                        Description = (e.InnerException ?? e).Message
                     }
                 };
 

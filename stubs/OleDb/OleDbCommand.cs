@@ -98,7 +98,7 @@ namespace System.Data.OleDb
                     if (c == '#')
                     {
                         DateTime dt = DateTime.Parse(literal.Trim('#'), CultureInfo.InvariantCulture);
-                        literal = "'" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+                        literal = "'" + dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
                     }
                     sb.Append(literal);
                     i = end;
