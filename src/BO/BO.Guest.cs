@@ -86,6 +86,7 @@ namespace BO
                 oCmd.Parameters.AddWithValue("WebPassword", String.Empty);
                 oCmd.Parameters.AddWithValue("ID", 0);
 
+                using (oCmd)
                 using (OleDbCommand oCmd1 = new OleDbCommand(sql_GetDivelogs, oConn))
                 {
                     oCmd1.Parameters.AddWithValue(@"@dtStart", MiroRio.Utils.DateTimeStripMilliseconds(dtStart));

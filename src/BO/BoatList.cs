@@ -44,7 +44,7 @@ namespace BO
             try
             {
                 // Create a new workbook and load the file template
-                Workbook wb = new Workbook();
+                using Workbook wb = new Workbook();
                 if (!wb.LoadDocument(xlsTemplateFilePath))
                 {
                     LastErrorText = $"can't load template file [{xlsTemplateFilePath}]";
@@ -242,7 +242,7 @@ namespace BO
             try
             {
                 // Create a new workbook and load the file template
-                Workbook wb = new Workbook();
+                using Workbook wb = new Workbook();
                 if (!wb.LoadDocument(xlsTemplateFilePath))
                 {
                     LastErrorText = $"can't load template file [{xlsTemplateFilePath}]";

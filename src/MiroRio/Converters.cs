@@ -140,12 +140,15 @@ namespace MiroRio
                 MemoryStream ms = new MemoryStream((byte[])Data);
 
                 //resize image
-                img2 = Image.FromStream(ms).GetThumbnailImage(Width, Height, null, IntPtr.Zero);
-                // The thumbnail is always written as JPEG whatever the source format, and at the
-                // exact Width by Height given, without keeping the aspect ratio.
-                MemoryStream ms1 = new MemoryStream();
-                img2.Save(ms1, ImageFormat.Jpeg);
-                return ms1.ToArray();
+                using (Image img = Image.FromStream(ms))
+                using (img2 = img.GetThumbnailImage(Width, Height, null, IntPtr.Zero))
+                {
+                    // The thumbnail is always written as JPEG whatever the source format, and at the
+                    // exact Width by Height given, without keeping the aspect ratio.
+                    MemoryStream ms1 = new MemoryStream();
+                    img2.Save(ms1, ImageFormat.Jpeg);
+                    return ms1.ToArray();
+                }
             }
             catch (Exception)
             {

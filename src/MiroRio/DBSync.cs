@@ -224,18 +224,18 @@ namespace MiroRio
 
                 if (licInfo.WebCheckinEnabled)
                 {
-                    _ = this.GetCheckins(_lastSyncUTC, _curDateTimeUTC).Result;
+                    _ret = this.GetCheckins(_lastSyncUTC, _curDateTimeUTC).Result >= 0;
                 }
 
                 if (licInfo.WebLogbookEnabled)
                 {
                     // Dive logs use the local times, while checkins use the UTC values of the same
                     // window.
-                    _ = this.PostDivelogs(this.mAPILastSyncDt, DateTime.Now).Result;
+                    _ret = this.PostDivelogs(this.mAPILastSyncDt, TimeZoneInfo.ConvertTimeFromUtc(_curDateTimeUTC, TimeZoneInfo.Local)).Result >= 0 && _ret;
                 }
 
-                //update last sync date anyway
-                if (_curDateTimeUTC > _lastSyncUTC)
+                //update last sync date unless checkins or dive logs failed, so the window is asked again
+                if (_ret && _curDateTimeUTC > _lastSyncUTC)
                 {
                     using (OleDbCommand _cmdUpdateSync = new OleDbCommand("UPDATE TB_Settings SET WSAPI_LastSyncDt=@LastSyncDt", this.mDB))
                     {
@@ -318,7 +318,7 @@ namespace MiroRio
                 {
                     _opResponse = await this._client.GET_checkinlist(dtStart, dtEnd, this.mAPIDiveBase);
                 }
-                catch (AggregateException ex)
+                catch (Exception ex)
                 {
                     this.LastErrorTech = "GET_checkinlist: " + ex.Message;
                     if (this.mLogger != null) this.mLogger.Error(this.LastErrorTech);
@@ -517,7 +517,7 @@ namespace MiroRio
 
                 _opResponse = await this._client.POST_divelogs(_dives);
             }
-            catch (AggregateException ex)
+            catch (Exception ex)
             {
                 this.LastErrorTech = "PostDivelogs: " + ex.Message;
                 if (this.mLogger != null) this.mLogger.Error(this.LastErrorTech);
@@ -586,7 +586,7 @@ namespace MiroRio
                     return false;
                 }
 
-                OleDbConnection _oRiprDB = new OleDbConnection((_cns + (this.mDBPassword != String.Empty ? "Jet OLEDB:Database Password=" + this.mDBPassword + ";" : "")).Replace("{DBPath}", _mdbFile));
+                using OleDbConnection _oRiprDB = new OleDbConnection((_cns + (this.mDBPassword != String.Empty ? "Jet OLEDB:Database Password=" + this.mDBPassword + ";" : "")).Replace("{DBPath}", _mdbFile));
 
                 _oRiprDB.Open();
                 string _strSQL = "SELECT [filename] FROM STAGIONI";
@@ -662,7 +662,7 @@ namespace MiroRio
                         // succeeded.
                         await this._client.GET_notifybackup(_zipName);
                     }
-                    catch (AggregateException ex)
+                    catch (Exception ex)
                     {
                         this.LastErrorTech = "NotifyBackup: " + ex.Message;
                     }
@@ -1058,8 +1058,9 @@ namespace MiroRio
                         {
                             _rdr.Close();
                             _cmd = new OleDbCommand(String.Format("INSERT INTO CLIENTI (ID, DCID, tiposogg, cognome, nickname, ischeckedin) " +
-                                "VALUES({0},{1},3,@descr,@descr, true)", _newCliID, this.mDCID), this.mDB);
-                            _cmd.Parameters.AddWithValue("@descr", _suborg);
+                                "VALUES({0},{1},3,@cognome,@nickname, true)", _newCliID, this.mDCID), this.mDB);
+                            _cmd.Parameters.AddWithValue("@cognome", _suborg);
+                            _cmd.Parameters.AddWithValue("@nickname", _suborg);
                             _cmd.ExecuteNonQuery();
 
                             // @@IDENTITY returns the last autonumber on this connection; it must

@@ -186,7 +186,7 @@ namespace MiroRio {
                 LSB = 16777215;
             }
 
-            return (int)((MSB * Math.Pow(256, 3)) + LSB);
+            return (MSB << 24) + LSB;
 
         }
 
@@ -264,6 +264,9 @@ namespace MiroRio {
                 ErrMsg = ex.Message;
                 return false;
             }
+            finally {
+                zip.CloseZip();
+            }
 
         }
 
@@ -317,8 +320,9 @@ namespace MiroRio {
 
                 string[] arrFiles = fileList.Split(';');
                 foreach (string fn in arrFiles) {
-                    if (!ftp.PutFile(fn, System.IO.Path.GetFileName(fn))) {
+                    if (!string.IsNullOrEmpty(fn) && !ftp.PutFile(fn, System.IO.Path.GetFileName(fn))) {
                         errHit = true;
+                        errmsg = ftp.LastErrorText;
                     }
                 }
 

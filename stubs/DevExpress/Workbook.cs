@@ -12,7 +12,7 @@ namespace DevExpress.Office
 
 namespace DevExpress.Spreadsheet
 {
-    public class Workbook
+    public class Workbook : IDisposable
     {
         private XLWorkbook mBook;
 
@@ -43,6 +43,11 @@ namespace DevExpress.Spreadsheet
         public void SaveDocument(string fileName)
         {
             mBook.SaveAs(fileName);
+        }
+
+        public void Dispose()
+        {
+            if (mBook != null) mBook.Dispose();
         }
     }
 
