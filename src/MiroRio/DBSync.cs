@@ -16,7 +16,7 @@ using BO;
 namespace MiroRio
 {
     /// <summary>
-    /// Syncronize NTL applications with external (web) DBs
+    /// Synchronize NTL applications with external (web) DBs
     /// </summary>
     [ComVisible(false)]
     public class DBSync : BaseClass
@@ -32,7 +32,7 @@ namespace MiroRio
 
         private string mDBXFilesPath = String.Empty;
         private string mNTLAppIniFile = String.Empty;
-        private string mAPIEendpoint = String.Empty;
+        private string mAPIEndpoint = String.Empty;
         private string mAPIUsername = String.Empty;
         private string mAPIPassword = String.Empty;
         private string mAPIDiveBase = String.Empty;
@@ -157,7 +157,7 @@ namespace MiroRio
                     return false;
                 }
 
-                if (String.IsNullOrEmpty(this.mAPIEendpoint))
+                if (String.IsNullOrEmpty(this.mAPIEndpoint))
                 {
                     this.LastErrorText = "API endpoint undefined; please enter it in Preferences";
                     Utils.LogAction(this.mDBLog, this.mSessionID, Utils.LogLevels.WARN, "ExecSync", "Started",
@@ -168,7 +168,7 @@ namespace MiroRio
 
                 string _authStr = Utils.AESEncrypt(this.mAPIUsername + ":" + this.mAPIPassword, "YOUR_AES_PASSPHRASE", "hex", 128);
 
-                this._client = new APIClient(this.mAPIEendpoint, _authStr, this.mComputerName, this.mAPIDiveBase, this.mUserAgent);
+                this._client = new APIClient(this.mAPIEndpoint, _authStr, this.mComputerName, this.mAPIDiveBase, this.mUserAgent);
 
                 ResponseObject _response;
 
@@ -610,7 +610,7 @@ namespace MiroRio
 
                 // setup ZIP archive file list
                 _filesList += (_filesList != "" ? ";" : "") + _mdbFile;                           // DB NTL archive
-                _filesList += (_filesList != "" ? ";" : "") + df.Read("DB3", "ApplMain"); ;       // log DB
+                _filesList += (_filesList != "" ? ";" : "") + df.Read("DB3", "ApplMain");         // log DB
                 _oRiprDB.Close();
 
                 if (includeLogs)
@@ -696,7 +696,7 @@ namespace MiroRio
                     {
                         DataRow _r = _dtSettings.Rows[0];
 
-                        mAPIEendpoint = Utils.xToString(_r["WSAPI_Endpoint"]);
+                        mAPIEndpoint = Utils.xToString(_r["WSAPI_Endpoint"]);
                         mAPIUsername = Utils.xToString(_r["WSAPI_Username"]);
                         mAPIPassword = Utils.xToString(_r["WSAPI_Password"]);
                         mAPIDiveBase = Utils.xToString(_r["WSAPI_Divebase"]);
@@ -747,7 +747,7 @@ namespace MiroRio
                 }
 
                 mSettingsDescr = String.Format("WSAPI_Endpoint={0}, WSAPI_Username={1}, WSAPI_Divebase={2}, " +
-                    "WSAPI_LastSyncDt={3}, WSAPI_OpenCheckin={4}, WSAPI_SyncInterval={5}", mAPIEendpoint, mAPIUsername,
+                    "WSAPI_LastSyncDt={3}, WSAPI_OpenCheckin={4}, WSAPI_SyncInterval={5}", mAPIEndpoint, mAPIUsername,
                     mAPIDiveBase, mAPILastSyncDt, this.mAPIOpenCheckin, this.APISyncInterval.ToString());
 
                 return true;
