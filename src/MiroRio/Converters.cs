@@ -134,14 +134,12 @@ namespace MiroRio
 
             try
             {
-                Image img2 = null;
-
                 //convert byte[] to image
                 MemoryStream ms = new MemoryStream((byte[])Data);
 
                 //resize image
                 using (Image img = Image.FromStream(ms))
-                using (img2 = img.GetThumbnailImage(Width, Height, null, IntPtr.Zero))
+                using (Image img2 = img.GetThumbnailImage(Width, Height, null, IntPtr.Zero))
                 {
                     // The thumbnail is always written as JPEG whatever the source format, and at the
                     // exact Width by Height given, without keeping the aspect ratio.

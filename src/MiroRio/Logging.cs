@@ -43,7 +43,7 @@ namespace MiroRio {
             string sLogFilePattern = "%d{yyyy-MM-dd HH:mm:ss.fff} %-5p %-15property{class} %-20property{method} %m %n";
 
             PatternLayout logLayout = new PatternLayout();
-           logLayout.ConversionPattern = (sLogFilePattern);
+           logLayout.ConversionPattern = sLogFilePattern;
            logLayout.ActivateOptions();
 
             RollingFileAppender rollingAppender = new RollingFileAppender();
