@@ -192,14 +192,14 @@ namespace BO
                     imgCellRange = sheet.Range.FromLTRB(startCell.ColumnIndex, startCell.RowIndex, endCell.ColumnIndex, endCell.RowIndex);
                     // The image position values still hold those of the last crew picture, but
                     // they are overwritten by the first guide image before any stacking uses them.
-                    foreach (var crewMember in exc.guides)
+                    foreach (var guide in exc.guides)
                     {
-                        if (!string.IsNullOrEmpty(crewMember.docImage))
+                        if (!string.IsNullOrEmpty(guide.docImage))
                         {
                             if (nImageInserted == 1)
-                                p = sheet.Pictures.AddPicture(crewMember.docImage, imgCellRange, true);
+                                p = sheet.Pictures.AddPicture(guide.docImage, imgCellRange, true);
                             else
-                                p = sheet.Pictures.AddPicture(crewMember.docImage, imgLeft, imgTop + imgHeight + 5, imgWidth, imgHeight);
+                                p = sheet.Pictures.AddPicture(guide.docImage, imgLeft, imgTop + imgHeight + 5, imgWidth, imgHeight);
                             imgHeight = p.Height;
                             imgWidth = p.Width;
                             imgTop = p.Top;
