@@ -99,8 +99,14 @@ namespace MiroRio.Tests
                 Assert.Equal(new[] { "Van Dyke Lisa" }, guest.GetDivelogs(from, to, 0, lisa.webPassword).Select(d => d.guestName));
 
                 // Forged again, it differs: the name, the centre and the ID don't give it.
+                // A second dive in the window carries the password forged for the first, the one stored.
+                db.Exec(db.DB1, "INSERT INTO DIVESDTT(ID, TS, rifDive, rifcli, rifSite, rifstaff, ndive, isStaff) VALUES(5, ?, 1, 1, 1, 9, 2, ?)",
+                    new DateTime(2026, 6, 3, 14, 0, 0), false);
                 db.Exec(db.DB1, "UPDATE CLIENTI SET WebPassword = NULL WHERE ID = 1");
-                Assert.NotEqual(lisa.webPassword, guest.GetDivelogs(from, to, 1)[0].webPassword);
+                var again = guest.GetDivelogs(from, to);
+                string stored = (string)db.Scalar(db.DB1, "SELECT WebPassword FROM CLIENTI WHERE ID = 1");
+                Assert.NotEqual(lisa.webPassword, stored);
+                Assert.Equal(new[] { stored, stored, "SECRET2" }, again.Select(d => d.webPassword));
             }
         }
 

@@ -113,7 +113,7 @@ namespace BO
                             oCmd.Parameters[0].Value = wpassw;
                             oCmd.Parameters[1].Value = Convert.ToInt32(dr["IDcli"]);
                             oCmd.ExecuteNonQuery();
-                            dr["WebPassword"] = wpassw;
+                            foreach (DataRow same in oDT.Rows) if (same["IDcli"].Equals(dr["IDcli"])) same["WebPassword"] = wpassw;
                         }
 
                         oDivelogs.Add(Divelog_RecordToObject(dr, diveBase, dcid));
